@@ -1,5 +1,7 @@
 namespace ZalvoZa
 {
+    public delegate void EventHandler();
+
     public class Class_References
     {
         public static string SQLinstance { get; set; }

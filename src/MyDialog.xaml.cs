@@ -37,8 +37,8 @@ namespace ZalvoZa
                 chk_UpdateCheck.Content = "Never check for updates";
             }
         }
-        RegistryKey Reg_Save = Registry.CurrentUser.CreateSubKey(@"Software\NorveDex\ZaldaVan");
-        RegistryKey Reg_Get = Registry.CurrentUser.OpenSubKey(@"Software\NorveDex\ZaldaVan");
+        RegistryKey Reg_Save = Registry.CurrentUser.CreateSubKey(@"Software\SC_Modules\SC_SW3SQLBackup");
+        RegistryKey Reg_Get = Registry.CurrentUser.OpenSubKey(@"Software\SC_Modules\SC_SW3SQLBackup");
 
         private void btn_Yes_Message_Click(object sender, RoutedEventArgs e)
         {

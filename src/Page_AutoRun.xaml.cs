@@ -91,6 +91,7 @@ namespace ZalvoZa
             if (isError)
             {
                 isError = false;
+                Class_References.Cancel_close = true;
                 Event_CancelRun.Invoke(); //back to Page_Main
             }
             else

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ZalvoZa
+{
+    public partial class App : Application
+    {
+    }
+}
