@@ -30,8 +30,9 @@ namespace ZalvoZa
             string stamp = DateTime.Now.ToString(StampFormat);
             string sqlTemp = Path.Combine(location, "SQLTemp");
 
-            using (SqlConnection connection = new SqlConnection("Data Source=" + Class_References.SQLinstance +
-                ";User ID=" + Class_References.Instance_Login + ";Password=" + Class_References.Instance_PW))
+            SqlConnectionStringBuilder settings = new SqlConnectionStringBuilder { DataSource = Class_References.SQLinstance,
+                UserID = Class_References.Instance_Login, Password = Class_References.Instance_PW }; //quotes ; and ' in the values
+            using (SqlConnection connection = new SqlConnection(settings.ConnectionString))
             {
                 try
                 {
@@ -68,14 +69,23 @@ namespace ZalvoZa
                     }
                 }
 
-                foreach (string database in databases)
+                try
                 {
-                    string bak = Path.Combine(sqlTemp, database + ".bak");
-                    using (SqlCommand command = new SqlCommand("BACKUP DATABASE [" + database + "] TO DISK = N'" + bak + "'", connection))
+                    foreach (string database in databases)
                     {
-                        command.CommandTimeout = 0; //a database can be large
-                        command.ExecuteNonQuery();
+                        string bak = Path.Combine(sqlTemp, database + ".bak");
+                        using (SqlCommand command = new SqlCommand("BACKUP DATABASE [" + database.Replace("]", "]]") + "] TO DISK = N'" + bak.Replace("'", "''") + "'", connection))
+                        {
+                            command.CommandTimeout = 0; //a database can be large
+                            command.ExecuteNonQuery();
+                        }
                     }
+                }
+                catch (SqlException)
+                {
+                    Directory.Delete(sqlTemp, true); //else it blocks every later SQL backup
+                    Event_CreateSQLDBerror.Invoke();
+                    return;
                 }
             }
 

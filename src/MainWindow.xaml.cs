@@ -180,15 +180,16 @@ namespace ZalvoZa
                     string result = reader.ReadToEnd();
                     splits = result.Split('.');
                 }
-                string web_V = string.Concat(splits[0], splits[1], splits[2], splits[3]);
-                int webVersion = Convert.ToInt32(web_V);
+                string web_V = string.Join(".", splits[0], splits[1], splits[2], splits[3]);
+                Version webVersion = new Version(web_V); //compared part by part: 1.10 is newer than 1.9
 
                 string[] local_splits = AssemblyVersion.Split('.');
-                string local_V = string.Concat(local_splits[0], local_splits[1], local_splits[2], local_splits[3]);
-                int localVersion = Convert.ToInt32(local_V);
+                string local_V = string.Join(".", local_splits[0], local_splits[1], local_splits[2], local_splits[3]);
+                Version localVersion = new Version(local_V);
 
                 if (webVersion > localVersion)
                 {
+                    Class_References.update_OK = false;
                     MyDialog dialog = new MyDialog();
                     dialog.Show();
                 }

@@ -286,6 +286,11 @@ namespace ZalvoZa
                 Unzip_SelectedFile();
 
             }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is InvalidDataException)
+            {
+                this.Cursor = Cursors.Arrow; //a temp folder left behind is offered for removal at the next restore
+                MessageBox.Show("Restore process failed.\n" + ex.Message, "Restore Error", System.Windows.MessageBoxButton.OK, MessageBoxImage.Hand);
+            }
             catch
             {
                 MessageBox.Show("Double click on option to display backup files\nand select backup zip file to restore!", "Selection Error", System.Windows.MessageBoxButton.OK, MessageBoxImage.Hand);
@@ -385,7 +390,7 @@ namespace ZalvoZa
 
                 try
                 {
-                    ZipArchive zip = System.IO.Compression.ZipFile.OpenRead(fileName);
+                    using (ZipArchive zip = System.IO.Compression.ZipFile.OpenRead(fileName))
                     {
                         foreach (ZipArchiveEntry entry in zip.Entries)
                         {
@@ -406,7 +411,10 @@ namespace ZalvoZa
             dialog.Description = "Browse for folder where backup files are stored.";
             dialog.RootFolder = Environment.SpecialFolder.Desktop;
             dialog.SelectedPath = @"C:\Softwin3\Backup";
-            dialog.ShowDialog();
+            if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+            {
+                return; //canceled: the location stays
+            }
             // Set the text box to the selected path
             txt_BackupLocation.Text = dialog.SelectedPath;
             txt_BackupLocation.Focus();

@@ -71,6 +71,8 @@ namespace ZalvoZa
         {
             Class_References.BackupLocation = OldBackupLocation;
             Class_References.USBbackup = false;            
+            Page_Main.Evn_USBbackupDone -= CloseUSBWindow;
+            MainWindow.Event_CloseDialog -= CloseUSBWindow;
             Evn_USBBackupClose.Invoke();
         }
 

@@ -2,6 +2,8 @@
 // the TDS protocol for System.Data.SqlClient so that Class_Backup.Start_SQL_Conncetion can run:
 // pre-login without encryption, login checked against the login and password it was started with,
 // the list of user databases, and BACKUP DATABASE, which writes a small file naming the database.
+// A database given as <name>:denied is listed, but the login may not back it up. Any other batch is
+// answered with a syntax error.
 // Start: dotnet run --project stubs/SqlServerStandIn -- <port> <login> <password> <database>...
 using System;
 using System.IO;
@@ -123,26 +125,32 @@ namespace SqlServerStandIn
             }
             else
             {
-                byte[] message = Encoding.Unicode.GetBytes("Login failed for user '" + user + "'.");
-                writer.Write((byte)0xAA); //ERROR
-                writer.Write((ushort)(4 + 1 + 1 + 2 + message.Length + 1 + 1 + 4));
-                writer.Write(18456);
-                writer.Write((byte)1); //state
-                writer.Write((byte)14); //class: an error, not info
-                writer.Write((ushort)(message.Length / 2));
-                writer.Write(message);
-                writer.Write((byte)0); //server name
-                writer.Write((byte)0); //procedure name
-                writer.Write(1); //line number
-                Done(writer, 0x02, 0, 0);
+                Error(writer, 18456, "Login failed for user '" + user + "'.");
             }
+        }
+
+        private static void Error(BinaryWriter writer, int number, string text)
+        {
+            byte[] message = Encoding.Unicode.GetBytes(text);
+            writer.Write((byte)0xAA); //ERROR
+            writer.Write((ushort)(4 + 1 + 1 + 2 + message.Length + 1 + 1 + 4));
+            writer.Write(number);
+            writer.Write((byte)1); //state
+            writer.Write((byte)14); //class: an error, not info
+            writer.Write((ushort)(message.Length / 2));
+            writer.Write(message);
+            writer.Write((byte)0); //server name
+            writer.Write((byte)0); //procedure name
+            writer.Write(1); //line number
+            Done(writer, 0x02, 0, 0);
         }
 
         private static void Batch(BinaryWriter writer, byte[] data, string[] databases)
         {
             int headers = BitConverter.ToInt32(data, 0);
             string sql = Encoding.Unicode.GetString(data, headers, data.Length - headers);
-            Match backup = Regex.Match(sql, @"BACKUP DATABASE \[(.+?)\] TO DISK = N'(.+)'");
+            //names and strings quoted as T-SQL quotes them: ] doubled in [...], ' doubled in N'...'
+            Match backup = Regex.Match(sql, @"^BACKUP DATABASE \[((?:[^\]]|\]\])+)\] TO DISK = N'((?:[^']|'')+)'$");
 
             if (sql.Contains("sys.databases"))
             {
@@ -158,7 +166,7 @@ namespace SqlServerStandIn
                 writer.Write(column);
                 foreach (string database in databases)
                 {
-                    byte[] name = Encoding.Unicode.GetBytes(database);
+                    byte[] name = Encoding.Unicode.GetBytes(database.Replace(":denied", ""));
                     writer.Write((byte)0xD1); //ROW
                     writer.Write((ushort)name.Length);
                     writer.Write(name);
@@ -167,10 +175,18 @@ namespace SqlServerStandIn
                 return;
             }
 
-            if (backup.Success)
+            if (!backup.Success)
             {
-                File.WriteAllText(backup.Groups[2].Value, "Stand-in backup of database " + backup.Groups[1].Value);
+                Error(writer, 102, "Incorrect syntax: " + sql);
+                return;
             }
+            string target = backup.Groups[1].Value.Replace("]]", "]");
+            if (databases.Contains(target + ":denied"))
+            {
+                Error(writer, 262, "BACKUP DATABASE permission denied in database '" + target + "'.");
+                return;
+            }
+            File.WriteAllText(backup.Groups[2].Value.Replace("''", "'"), "Stand-in backup of database " + target);
             Done(writer, 0, 0, 0);
         }
 

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -8,16 +9,18 @@ namespace ZalvoZa.Tests
 {
     public class SQLBackupTests : BackupTestBase
     {
-        private static readonly int Port = Start_StandIn();
+        private const string Password = "se;cret"; //a semicolon, which the connection string must quote
+        private static readonly int Port = Start_StandIn("Sales", "Stock");
+        private static readonly int DeniedPort = Start_StandIn("Sales", "Payroll:denied");
 
-        //stubs/SqlServerStandIn on a free loopback port, with two databases
-        private static int Start_StandIn()
+        //stubs/SqlServerStandIn on a free loopback port
+        private static int Start_StandIn(params string[] databases)
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            new Thread(() => SqlServerStandIn.Program.Main(new[] { port.ToString(), "backup_user", "secret", "Sales", "Stock" })) { IsBackground = true }.Start();
+            new Thread(() => SqlServerStandIn.Program.Main(new[] { port.ToString(), "backup_user", Password }.Concat(databases).ToArray())) { IsBackground = true }.Start();
             for (int tries = 0; ; tries++)
             {
                 try
@@ -38,7 +41,7 @@ namespace ZalvoZa.Tests
         {
             Class_References.SQLinstance = "127.0.0.1," + Port;
             Class_References.Instance_Login = "backup_user";
-            Class_References.Instance_PW = "secret";
+            Class_References.Instance_PW = Password;
             Make_File("database", "report.rpt");
         }
 
@@ -75,6 +78,29 @@ namespace ZalvoZa.Tests
 
             Assert.Equal((0, 1, 0), (Done, DBerror, ConnectionErr));
             Assert.Equal(new[] { Path.Combine(SQLTemp, "keep.txt") }, Directory.GetFiles(SQLTemp));
+        }
+
+        [Fact]
+        public void SQL_backup_to_a_location_with_an_apostrophe_zips_the_databases()
+        {
+            Class_References.BackupLocation = Path.Combine(Root, "O'Brien backup");
+
+            Class_Backup.Start_SQL_Conncetion();
+
+            Assert.Equal(new[] { "Sales.bak", "Stock.bak" }, Entries("Data"));
+            Assert.Equal((1, 0, 0), (Done, DBerror, ConnectionErr));
+        }
+
+        [Fact]
+        public void SQL_backup_that_the_server_refuses_raises_the_database_error_and_removes_SQLTemp()
+        {
+            Class_References.SQLinstance = "127.0.0.1," + DeniedPort;
+
+            Class_Backup.Start_SQL_Conncetion();
+
+            Assert.Equal((0, 1, 0), (Done, DBerror, ConnectionErr));
+            Assert.False(Directory.Exists(SQLTemp));
+            Assert.Empty(Directory.GetFiles(Class_References.BackupLocation));
         }
     }
 }
