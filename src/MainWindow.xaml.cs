@@ -183,9 +183,7 @@ namespace ZalvoZa
                 string web_V = string.Join(".", splits[0], splits[1], splits[2], splits[3]);
                 Version webVersion = new Version(web_V); //compared part by part: 1.10 is newer than 1.9
 
-                string[] local_splits = AssemblyVersion.Split('.');
-                string local_V = string.Join(".", local_splits[0], local_splits[1], local_splits[2], local_splits[3]);
-                Version localVersion = new Version(local_V);
+                Version localVersion = new Version(AssemblyVersion);
 
                 if (webVersion > localVersion)
                 {
