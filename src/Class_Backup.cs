@@ -24,7 +24,7 @@ namespace ZalvoZa
             Event_BackupDone.Invoke();
         }
 
-        public static void Start_SQL_Conncetion()
+        public static void Start_SQL_Connection()
         {
             string location = Class_References.BackupLocation;
             string stamp = DateTime.Now.ToString(StampFormat);

@@ -155,7 +155,7 @@ namespace ZalvoZa
                 Timer_StartAutoRun.Stop();
                 if (Class_References.BackupDBtype == "SQL")
                 {
-                    t_StartSQLBackup = new Thread(Class_Backup.Start_SQL_Conncetion);
+                    t_StartSQLBackup = new Thread(Class_Backup.Start_SQL_Connection);
                     t_StartSQLBackup.IsBackground = true;
                     t_StartSQLBackup.Start(); //start thread for SQL backup
                 }

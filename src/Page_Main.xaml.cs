@@ -107,7 +107,7 @@ namespace ZalvoZa
             current.Show_Busy(true);
             if (Class_References.BackupDBtype == "SQL")
             {
-                t_StartBackup = new Thread(Class_Backup.Start_SQL_Conncetion);
+                t_StartBackup = new Thread(Class_Backup.Start_SQL_Connection);
             }
             else
             {

@@ -1,5 +1,5 @@
 // Stand-in for SQL Server, for machines where none runs: not a database. It speaks just enough of
-// the TDS protocol for System.Data.SqlClient so that Class_Backup.Start_SQL_Conncetion can run:
+// the TDS protocol for System.Data.SqlClient so that Class_Backup.Start_SQL_Connection can run:
 // pre-login without encryption, login checked against the login and password it was started with,
 // the list of user databases, and BACKUP DATABASE, which writes a small file naming the database.
 // A database given as <name>:denied is listed, but the login may not back it up. Any other batch is

@@ -50,7 +50,7 @@ namespace ZalvoZa.Tests
         [Fact]
         public void SQL_backup_zips_the_databases_and_the_report_files()
         {
-            Class_Backup.Start_SQL_Conncetion();
+            Class_Backup.Start_SQL_Connection();
 
             Assert.Equal(new[] { "Sales.bak", "Stock.bak" }, Entries("Data"));
             Assert.Equal(new[] { "report.rpt" }, Entries("Report"));
@@ -63,7 +63,7 @@ namespace ZalvoZa.Tests
         {
             Class_References.Instance_PW = "wrong";
 
-            Class_Backup.Start_SQL_Conncetion();
+            Class_Backup.Start_SQL_Connection();
 
             Assert.Equal((0, 0, 1), (Done, DBerror, ConnectionErr));
         }
@@ -74,7 +74,7 @@ namespace ZalvoZa.Tests
             Directory.CreateDirectory(SQLTemp);
             File.WriteAllText(Path.Combine(SQLTemp, "keep.txt"), "left as it was");
 
-            Class_Backup.Start_SQL_Conncetion();
+            Class_Backup.Start_SQL_Connection();
 
             Assert.Equal((0, 1, 0), (Done, DBerror, ConnectionErr));
             Assert.Equal(new[] { Path.Combine(SQLTemp, "keep.txt") }, Directory.GetFiles(SQLTemp));
@@ -85,7 +85,7 @@ namespace ZalvoZa.Tests
         {
             Class_References.BackupLocation = Path.Combine(Root, "O'Brien backup");
 
-            Class_Backup.Start_SQL_Conncetion();
+            Class_Backup.Start_SQL_Connection();
 
             Assert.Equal(new[] { "Sales.bak", "Stock.bak" }, Entries("Data"));
             Assert.Equal((1, 0, 0), (Done, DBerror, ConnectionErr));
@@ -96,7 +96,7 @@ namespace ZalvoZa.Tests
         {
             Class_References.SQLinstance = "127.0.0.1," + DeniedPort;
 
-            Class_Backup.Start_SQL_Conncetion();
+            Class_Backup.Start_SQL_Connection();
 
             Assert.Equal((0, 1, 0), (Done, DBerror, ConnectionErr));
             Assert.False(Directory.Exists(SQLTemp));
