@@ -180,8 +180,7 @@ namespace ZalvoZa
                     string result = reader.ReadToEnd();
                     splits = result.Split('.');
                 }
-                string web_V = string.Join(".", splits[0], splits[1], splits[2], splits[3]);
-                Version webVersion = new Version(web_V); //compared part by part: 1.10 is newer than 1.9
+                Version webVersion = new Version(string.Join(".", splits[0], splits[1], splits[2], splits[3])); //compared part by part: 1.10 is newer than 1.9
 
                 Version localVersion = new Version(AssemblyVersion);
 
@@ -195,8 +194,8 @@ namespace ZalvoZa
                 {
                     Class_References.update_OK = true;
 
-                    MyDialog dialog2 = new MyDialog();
-                    dialog2.Show();
+                    MyDialog dialog = new MyDialog();
+                    dialog.Show();
                 }
             }
             catch
@@ -213,12 +212,9 @@ namespace ZalvoZa
             {
                 WebClient client = new WebClient();
                 client.DownloadFile("https://updates.example/Downloads/MilaVo/MilaVo.zip", path + @"\SCS_Backup.zip");
-                WebClient client_ = new WebClient();
-                client_.DownloadFile("https://updates.example/Downloads/Update/Update_Program.exe", path + @"\Update_Program.exe");
-                WebClient client_2 = new WebClient();
-                client_2.DownloadFile("https://updates.example/Downloads/MilaVo/info.txt", path + @"\info.txt");
-                WebClient client_3 = new WebClient();
-                client_3.DownloadFile("https://updates.example/Downloads/MilaVo/CALLAREL_sw3_Backup.help.pdf", path + @"\SCS_sw3_Backup.help.pdf");
+                client.DownloadFile("https://updates.example/Downloads/Update/Update_Program.exe", path + @"\Update_Program.exe");
+                client.DownloadFile("https://updates.example/Downloads/MilaVo/info.txt", path + @"\info.txt");
+                client.DownloadFile("https://updates.example/Downloads/MilaVo/CALLAREL_sw3_Backup.help.pdf", path + @"\SCS_sw3_Backup.help.pdf");
             }
             catch 
             {}
