@@ -58,7 +58,6 @@ namespace ZalvoZa
                 {
                     if (Path.GetFileName(fname).StartsWith("Audit", StringComparison.Ordinal))
                     {
-                        DateTime CreationTime = File.GetCreationTime(fname);
                         DateTime LastAccessTime = File.GetLastAccessTime(fname);
                         String filename = Path.GetFileName(fname);
 
@@ -92,7 +91,6 @@ namespace ZalvoZa
                 {
                     if (Path.GetFileName(fname).StartsWith("Config", StringComparison.Ordinal))
                     {
-                        DateTime CreationTime = File.GetCreationTime(fname);
                         DateTime LastAccessTime = File.GetLastAccessTime(fname);
                         String filename = Path.GetFileName(fname);
 
@@ -126,7 +124,6 @@ namespace ZalvoZa
                 {
                     if (Path.GetFileName(fname).StartsWith("Data", StringComparison.Ordinal))
                     {
-                        DateTime CreationTime = File.GetCreationTime(fname);
                         DateTime LastAccessTime = File.GetLastAccessTime(fname);
                         String filename = Path.GetFileName(fname);
 
@@ -160,7 +157,6 @@ namespace ZalvoZa
                 {
                     if (Path.GetFileName(fname).StartsWith("Log", StringComparison.Ordinal))
                     {
-                        DateTime CreationTime = File.GetCreationTime(fname);
                         DateTime LastAccessTime = File.GetLastAccessTime(fname);
                         String filename = Path.GetFileName(fname);
 
@@ -194,7 +190,6 @@ namespace ZalvoZa
                 {
                     if (Path.GetFileName(fname).StartsWith("Report", StringComparison.Ordinal))
                     {
-                        DateTime CreationTime = File.GetCreationTime(fname);
                         DateTime LastAccessTime = File.GetLastAccessTime(fname);
                         String filename = Path.GetFileName(fname);
 
@@ -228,7 +223,6 @@ namespace ZalvoZa
                 {
                     if (Path.GetFileName(fname).StartsWith("Photo", StringComparison.Ordinal))
                     {
-                        DateTime CreationTime = File.GetCreationTime(fname);
                         DateTime LastAccessTime = File.GetLastAccessTime(fname);
                         String filename = Path.GetFileName(fname);
 
